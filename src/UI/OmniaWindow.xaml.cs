@@ -459,7 +459,8 @@ namespace Omnia.UI
                 {
                     var root = doc.RootElement;
                     // The type from the detail response wins over the list entry's type. Only the
-                    // heading uses it; the werkzeug and schiff branches still test eintrag.Typ.
+                    // heading uses this display label; the werkzeug, ware and schiff branches test
+                    // the raw eintrag.Typ.
                     string typ = Kategorie.Anzeige(Text(root, "typ") ?? eintrag.Typ);
                     string lang = Text(root, "name_lang");
                     DetailFeld.Children.Add(Klein(lang == null ? typ : typ + "  ·  " + lang));
@@ -573,7 +574,7 @@ namespace Omnia.UI
                     // The price lookup is awaited with the same token, so a newer selection also
                     // stops the prices from being appended to a panel that now belongs to another
                     // entry.
-                    if (string.Equals(typ, "ware", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(eintrag.Typ, "ware", StringComparison.OrdinalIgnoreCase))
                         await ZeigePreiseAsync(eintrag.Id, quelle.Token).ConfigureAwait(true);
 
                     // Fahrzeuge: Kauf- und Mietangebote.
