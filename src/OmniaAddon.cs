@@ -14,6 +14,7 @@ namespace Omnia
     {
         private const string SchluesselModus = "Omnia_Modus";
         private const string SchluesselIni = "Omnia_GlobalIni";
+        private const string SchluesselBasis = "Omnia_Basis";
 
         private const string HotkeyId = "omnia_toggle";
         private const string HotkeyStandard = "Ctrl+Shift+L";
@@ -36,7 +37,7 @@ namespace Omnia
         {
             _host = host;
             // Host logging is wrapped so that a throwing logger cannot break loading or the sync.
-            _daten = new OmniaDaten(s => { try { host.LogInfo(s); } catch { } });
+            _daten = new OmniaDaten(s => { try { host.LogInfo(s); } catch { } }, host.GetSetting(SchluesselBasis, ""));
             _bilder = new OmniaBilder(s => { try { host.LogInfo(s); } catch { } });
             _daten.LadeVonPlatte();
 

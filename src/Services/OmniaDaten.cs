@@ -16,6 +16,7 @@ public sealed class OmniaDaten
     /// </summary>
     private const string Basis = "https://omnia-daten.example/api/omnia/";
     private readonly HttpClient _http;
+    private readonly string _basis;
     private readonly string _ordner;
     private readonly Action<string> _log;
 
@@ -27,8 +28,9 @@ public sealed class OmniaDaten
     /// </summary>
     public bool Bereit => Index is { Anzahl: > 0 };
 
-    public OmniaDaten(Action<string> log)
+    public OmniaDaten(Action<string> log, string? basis = null)
     {
+        _basis = string.IsNullOrWhiteSpace(basis) ? Basis : basis;
         // A null logger becomes a no-op, so callers never need to null-check _log.
         _log = log ?? (_ => { });
         _ordner = Path.Combine(
@@ -253,7 +255,7 @@ public sealed class OmniaDaten
             if (versuch > 0) await Task.Delay(Wartezeiten[versuch - 1], ab).ConfigureAwait(false);
             try
             {
-                using var antwort = await _http.GetAsync(Basis + pfad, ab).ConfigureAwait(false);
+                using var antwort = await _http.GetAsync(_basis + pfad, ab).ConfigureAwait(false);
                 if (antwort.StatusCode == HttpStatusCode.TooManyRequests)
                 {
                     // Vom Server genannt, nicht geraten.
