@@ -40,7 +40,7 @@ public class SpielTexteTests : IDisposable
 
     public void Dispose() => Directory.Delete(_ordner, true);
 
-    internal static string Schreibe(string ordner, string inhalt)
+    private static string Schreibe(string ordner, string inhalt)
     {
         var pfad = Path.Combine(ordner, "global.ini");
         File.WriteAllText(pfad, inhalt);
