@@ -18,7 +18,6 @@ public class DatenTests : IDisposable
     private readonly string? _vorher = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
     private readonly HttpListener _listener = new();
     private readonly string _basis;
-    private readonly List<string> _log = new();
 
     /// <summary>Path below /api/omnia/ → status and body; anything else is a 404.</summary>
     private readonly ConcurrentDictionary<string, (int Status, string Text)> _antworten = new();
@@ -60,7 +59,7 @@ public class DatenTests : IDisposable
         }
     }
 
-    private OmniaDaten Neu() => new(_log.Add, _basis);
+    private OmniaDaten Neu() => new(_ => { }, _basis);
     private string Ablage(string name) => Path.Combine(_ordner, "SCOverlay", "Omnia", name);
     private int Anfragen(string pfad) => _anfragen.Count(p => p == pfad);
 
