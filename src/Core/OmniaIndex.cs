@@ -123,8 +123,8 @@ public sealed class OmniaIndex
     private HashSet<string>? _erstwoerter;
     private IEnumerable<string> Erstwoerter()
     {
-        // The cache is built from Eintraege on the first call and is not reset when
-        // ErgaenzeAusSpiel changes the entries.
+        // The cache is built from Eintraege on the first call; ErgaenzeAusSpiel drops it when it
+        // changes the entries.
         if (_erstwoerter != null) return _erstwoerter;
         var mengen = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
         foreach (var e in Eintraege)
@@ -225,6 +225,7 @@ public sealed class OmniaIndex
             _missionen[-nr] = m;
         }
         Eintraege = liste;
+        _erstwoerter = null;
         SpielQuelle = $"{texte.Missionen.Count} missions, {texte.Beschreibungen.Count} descriptions, {texte.Organisationen.Count} organizations from the game";
     }
 

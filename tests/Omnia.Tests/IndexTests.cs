@@ -71,6 +71,25 @@ public class IndexTests
     }
 
     [Fact]
+    public void MeintenSie_OffersMissionsMergedAfterAnEarlierCall()
+    {
+        var index = OmniaIndex.Lade(Kompakt);
+        var pfad = Path.GetTempFileName();
+        File.WriteAllText(pfad, """
+            Deliver_mission_01_title=Deliver Cargo to Area18
+            Deliver_mission_01_desc=Take the crates to ~mission(Location).
+            Deliver_mission_02_title=Deliver Medical Supplies
+            Deliver_mission_02_desc=Bring the supplies to ~mission(Location).
+            """);
+        Assert.Null(index.MeintenSie("Delivr", 0));
+
+        index.ErgaenzeAusSpiel(SpielTexte.Lade(pfad));
+        File.Delete(pfad);
+
+        Assert.Equal("Deliver", index.MeintenSie("Delivr", 0));
+    }
+
+    [Fact]
     public void TypenMitAnzahl_CountsEachTypeDescending_WithDisplayLabels()
     {
         var index = OmniaIndex.Lade(Kompakt);
