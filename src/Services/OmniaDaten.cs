@@ -182,7 +182,7 @@ public sealed class OmniaDaten
             _log("[Omnia] " + Zustand);
             return true;
         }
-        catch (OperationCanceledException) { return false; }
+        catch (OperationCanceledException) when (ab.IsCancellationRequested) { return false; }
         catch (Exception ex)
         {
             _log("[Omnia] Abgleich fehlgeschlagen: " + ex.Message);
@@ -277,7 +277,9 @@ public sealed class OmniaDaten
                 return await antwort.Content.ReadAsStringAsync(ab).ConfigureAwait(false);
             }
             catch (EndgueltigException) { throw; }
-            catch (OperationCanceledException) { throw; }
+            // A timeout of the client is no cancellation by the caller: it is retried like any
+            // other failure.
+            catch (OperationCanceledException) when (ab.IsCancellationRequested) { throw; }
             catch (Exception ex) { letzter = ex; }
         }
         // When every attempt fails, the last error is rethrown. This is a 429 message if the final

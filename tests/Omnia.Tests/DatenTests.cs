@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using Omnia.Services;
 
@@ -22,6 +23,8 @@ public class DatenTests : IDisposable
     /// <summary>Path below /api/omnia/ → status and body; anything else is a 404.</summary>
     private readonly ConcurrentDictionary<string, (int Status, string Text)> _antworten = new();
     private readonly ConcurrentQueue<string> _anfragen = new();
+    /// <summary>How many of the next requests get no answer at all.</summary>
+    private int _stumm;
 
     public DatenTests()
     {
@@ -52,6 +55,7 @@ public class DatenTests : IDisposable
             catch { return; }
             var pfad = k.Request.Url!.AbsolutePath["/api/omnia/".Length..];
             _anfragen.Enqueue(pfad);
+            if (Interlocked.Decrement(ref _stumm) >= 0) continue;
             var (status, text) = _antworten.TryGetValue(pfad, out var a) ? a : (404, "");
             k.Response.StatusCode = status;
             await k.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(text));
@@ -108,6 +112,21 @@ public class DatenTests : IDisposable
         Assert.Equal(IndexText, File.ReadAllText(Ablage("index.json")));
         Assert.Contains("\"s1\"", File.ReadAllText(Ablage("zwischenspeicher.json")));
         Assert.StartsWith("2 entries", daten.Zustand);
+    }
+
+    [Fact]
+    public async Task TimedOutRequest_IsRetried()
+    {
+        _antworten["meta"] = (200, """{"pruefsumme":"s1"}""");
+        _antworten["index"] = (200, IndexText);
+        _stumm = 1;
+        var daten = Neu();
+        // one second instead of the client's minute keeps the test short
+        var http = typeof(OmniaDaten).GetField("_http", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        ((HttpClient)http.GetValue(daten)!).Timeout = TimeSpan.FromSeconds(1);
+
+        Assert.True(await daten.GleicheAbAsync());
+        Assert.Equal(2, Anfragen("meta"));
     }
 
     [Fact]
