@@ -27,6 +27,7 @@ namespace Omnia
         private OmniaBilder _bilder;
         private CancellationTokenSource _abgleich;
         private bool _overlaySichtbar;
+        private bool _beendet;
 
         public string Name => "OMNIA Knowledge Base";
         public string Author => "CalleZa";
@@ -193,8 +194,8 @@ public void OnOverlayVisibilityChanged(bool isVisible)
                     // open main window on the chosen entry
                     _leiste = new SuchleisteWindow(_host, _daten, eintrag => AusLeisteOeffnen(eintrag));
                     // Closing is cancelled so the same bar instance survives and is simply hidden
-                    // and shown again.
-                    _leiste.Closing += (s, e) => { e.Cancel = true; _leiste?.MerkeLage(); _leiste?.Hide(); };
+                    // and shown again, until Shutdown closes it.
+                    _leiste.Closing += (s, e) => { e.Cancel = !_beendet; _leiste?.MerkeLage(); _leiste?.Hide(); };
                 }
                 _leiste.Show();
                 _leiste.Activate();
@@ -220,8 +221,8 @@ public void OnOverlayVisibilityChanged(bool isVisible)
                 {
                     _fenster = new OmniaWindow(_host, _daten, this, _bilder);
                     // Cancelling Close keeps the single window instance reusable, and its position
-                    // is saved before hiding.
-                    _fenster.Closing += (s, e) => { e.Cancel = true; _fenster?.MerkeLage(); _fenster?.Hide(); };
+                    // is saved before hiding. Only Shutdown lets it close.
+                    _fenster.Closing += (s, e) => { e.Cancel = !_beendet; _fenster?.MerkeLage(); _fenster?.Hide(); };
                     // remember position whenever the window gets hidden
                     _fenster.IsVisibleChanged += (s, e) => { if (e.NewValue is bool b && !b) _fenster?.MerkeLage(); };
                 }
@@ -250,7 +251,9 @@ public void OnOverlayVisibilityChanged(bool isVisible)
             // log line run.
             try { _abgleich?.Cancel(); } catch { }
             try { _bilder?.Dispose(); } catch { }
-            try { if (_fenster != null) { _fenster.Closing -= null; _fenster.Hide(); } } catch { }
+            _beendet = true;
+            try { _fenster?.Close(); } catch { }
+            try { _leiste?.Close(); } catch { }
             _host?.LogInfo("[Omnia] beendet.");
         }
     }
