@@ -149,13 +149,18 @@ namespace Omnia.Services
                 // Nur was ein Bild ergibt, kommt auf die Platte.
                 // Erst beschreiben, dann umbenennen: ein Absturz in der Mitte
                 // soll kein halbes Bild in der Mappe liegen lassen.
+                // A failed write loses only the copy on disk, not the image.
                 if (bild != null)
                 {
-                    string vorlaufig = pfad + ".tmp";
-                    File.WriteAllBytes(vorlaufig, eingang);
-                    // overwrite covers a leftover cache file from a concurrent fetch of the same
-                    // id.
-                    File.Move(vorlaufig, pfad, overwrite: true);
+                    try
+                    {
+                        string vorlaufig = pfad + ".tmp";
+                        File.WriteAllBytes(vorlaufig, eingang);
+                        // overwrite covers a leftover cache file from a concurrent fetch of the same
+                        // id.
+                        File.Move(vorlaufig, pfad, overwrite: true);
+                    }
+                    catch (Exception ex) { _log($"[Omnia] Vollbild {id} nicht speicherbar: {ex.Message}"); }
                 }
                 return bild;
             }
